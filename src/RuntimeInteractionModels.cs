@@ -86,7 +86,8 @@ namespace NorlaTra.InteractionAnimationApi
                 PropReleaseSeconds,
                 InitialLayerWeights != null ? (float[])InitialLayerWeights.Clone() : Array.Empty<float>(),
                 LayerAdditive != null ? (bool[])LayerAdditive.Clone() : Array.Empty<bool>(),
-                SpecialStation?.ToConfig());
+                SpecialStation?.ToConfig(),
+                ResumeSettleSeconds);
         }
     }
 
@@ -219,7 +220,8 @@ namespace NorlaTra.InteractionAnimationApi
             float propReleaseSeconds = 0f,
             float[] initialLayerWeights = null,
             bool[] layerAdditive = null,
-            RuntimeSpecialStationConfig specialStation = null)
+            RuntimeSpecialStationConfig specialStation = null,
+            float resumeSettleSeconds = 0.25f)
         {
             Clips = clips ?? Array.Empty<AnimationClip>();
             FirstPersonArmsClip = firstPersonArmsClip;
@@ -246,6 +248,7 @@ namespace NorlaTra.InteractionAnimationApi
             InitialLayerWeights = initialLayerWeights ?? Array.Empty<float>();
             LayerAdditive = layerAdditive ?? Array.Empty<bool>();
             SpecialStation = specialStation;
+            ResumeSettleSeconds = Math.Max(0f, resumeSettleSeconds);
         }
 
         internal AnimationClip[] Clips { get; }
@@ -269,6 +272,7 @@ namespace NorlaTra.InteractionAnimationApi
         internal float[] InitialLayerWeights { get; }
         internal bool[] LayerAdditive { get; }
         internal RuntimeSpecialStationConfig SpecialStation { get; }
+        internal float ResumeSettleSeconds { get; }
     }
 
     /// <summary>
