@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using NorlaTra.InteractionAnimationApi;
 using UnityEngine;
+using UnityEngine.Playables;
 
 string folder = Path.Combine(Path.GetTempPath(), "lcia-example-" + Environment.ProcessId);
 string cfgPath = Path.Combine(folder, InteractionAnimationApiPlugin.Guid + ".cfg");
@@ -13,5 +14,51 @@ HostScene.LoadPlugin(folder,
     "[Blending]\nSmooth Blending = true\n\n[Interaction Animation API Restore Diagnostics]\nRestore State Mode = Legacy\n");
 Console.WriteLine("Bound 'Smooth Blending' = " + BlendingSettings.SmoothBlending);
 Console.WriteLine("Config file now:\n" + File.ReadAllText(cfgPath));
+
+
+Console.WriteLine("== Runtime pack and lifecycle ==");
+StartOfRound round = HostScene.NewRound(2);
+var player = round.allPlayerScripts[0];
+var pack = new RuntimeInteractionPackBuilder("demo.pack")
+    .AddOverlayClips("wave", new[] { HostScene.Clip("wave_upper", 1.5f), HostScene.Clip("wave_arms", 2f) },
+        o => { o.Mask = InteractionBodyMask.UpperBody; o.FadeInSeconds = 0.2f; o.FadeOutSeconds = 0.2f; })
+    .AddOverlayClip("idle_loop", HostScene.Clip("idle", 1f), o => { o.Loop = true; o.SuspendWhenPreempted = true; })
+    .Build();
+Console.WriteLine($"RegisterRuntimePack({pack.PackId}, {pack.InteractionCount} interactions) = {LCInteractionAnimationAPI.RegisterRuntimePack(pack)}");
+
+void PrintGraph(string label)
+{
+    var output = player.playerBodyAnimator.PlayableOutputs.FirstOrDefault();
+    if (output == null) { Console.WriteLine($"  {label}: no overlay graph on the animator"); return; }
+    var source = output.GetSourcePlayable();
+    string inputs = string.Join(" ", Enumerable.Range(0, source.GetInputCount())
+        .Select(i => source.GetInput(i).Node == null ? $"[{i}] w={source.GetInputWeight(i):0.00}"
+            : $"[{i}] w={source.GetInputWeight(i):0.00} t={source.GetInput(i).GetTime():0.00} x{source.GetInput(i).GetSpeed():0.#}"));
+    Console.WriteLine(source.GetInputCount() > 0 ? $"  {label}: {inputs}" : $"  {label}: clip t={source.GetTime():0.00} output w={output.GetWeight():0.00}");
+}
+
+var idleRequest = new InteractionAnimationRequest { Player = player, PackId = "demo.pack", InteractionId = "idle_loop", SuspendWhenPreempted = true };
+LCInteractionAnimationAPI.TryStartInteraction(idleRequest, out var idle, out string reason);
+Console.WriteLine($"start idle_loop -> {idle} '{reason}'");
+HostScene.Frames(2);
+PrintGraph("idle after 2 frames");
+var waveRequest = new InteractionAnimationRequest { Player = player, PackId = "demo.pack", InteractionId = "wave", ConflictPolicy = InteractionAnimationConflictPolicy.RejectIfBusy };
+Console.WriteLine($"RejectIfBusy start of wave -> {LCInteractionAnimationAPI.TryStartInteraction(waveRequest, out _, out reason)} '{reason}'");
+waveRequest.ConflictPolicy = InteractionAnimationConflictPolicy.PreemptByPriority;
+waveRequest.Priority = (InteractionAnimationPriority)200;
+Console.WriteLine($"Preempting start of wave (priority 200) -> {LCInteractionAnimationAPI.TryStartInteraction(waveRequest, out var wave, out reason)} {wave}; idle still known (suspended): {LCInteractionAnimationAPI.IsInteractionActive(idle)}");
+for (int frame = 1; frame <= 3; frame++) { HostScene.Frames(1); PrintGraph($"wave frame {frame}"); }
+Console.WriteLine($"TrySetPlaybackSpeed(wave, 2) = {LCInteractionAnimationAPI.TrySetPlaybackSpeed(wave, 2f)}");
+HostScene.Frames(1);
+PrintGraph("wave after speed 2");
+LCInteractionAnimationAPI.TryBeginInteractionExit(wave, out reason);
+int waited = 0;
+while (LCInteractionAnimationAPI.IsInteractionActive(wave)) { HostScene.Frames(1); waited++; PrintGraph("wave exiting"); }
+Console.WriteLine($"wave stopped by itself after {waited} frames of exit");
+HostScene.Frames(4);
+PrintGraph("idle resumed after its settle time");
+Console.WriteLine($"TryStopInteraction(idle) = {LCInteractionAnimationAPI.TryStopInteraction(idle, InteractionAnimationStopReason.Requested)}, again = {LCInteractionAnimationAPI.TryStopInteraction(idle, InteractionAnimationStopReason.Requested)}");
+PrintGraph("after stop");
+Console.WriteLine($"start unknown id -> {LCInteractionAnimationAPI.TryStartInteraction(new InteractionAnimationRequest { Player = player, PackId = "demo.pack", InteractionId = "nope" }, out _, out reason)} '{reason}'");
 
 Directory.Delete(folder, true);
