@@ -61,4 +61,30 @@ Console.WriteLine($"TryStopInteraction(idle) = {LCInteractionAnimationAPI.TrySto
 PrintGraph("after stop");
 Console.WriteLine($"start unknown id -> {LCInteractionAnimationAPI.TryStartInteraction(new InteractionAnimationRequest { Player = player, PackId = "demo.pack", InteractionId = "nope" }, out _, out reason)} '{reason}'");
 
+Console.WriteLine("== PlayableOverlayCore: fades with Smooth Blending on and off, and an exit clip ==");
+LCInteractionAnimationAPI.RegisterRuntimePack(new RuntimeInteractionPackBuilder("fades")
+    .AddOverlayClip("fade", HostScene.Clip("fade", 1f), o => { o.FadeInSeconds = 0.4f; o.FadeOutSeconds = 0.4f; })
+    .AddOverlayClip("station", HostScene.Clip("sit", 1f), o => { o.Loop = true; o.FadeInSeconds = 0f;
+        o.SpecialStation = new SpecialStationOptions { ExitClip = HostScene.Clip("stand_up", 0.5f), ExitBlendInSeconds = 0.2f, ExitFadeOutSeconds = 0.2f }; })
+    .Build());
+foreach (bool smooth in new[] { true, false })
+{
+    BlendingSettings.SmoothBlending = smooth;
+    LCInteractionAnimationAPI.TryStartInteraction(new InteractionAnimationRequest { Player = player, PackId = "fades", InteractionId = "fade" }, out var fade, out _);
+    var weights = new System.Collections.Generic.List<string>();
+    while (LCInteractionAnimationAPI.IsInteractionActive(fade))
+    {
+        HostScene.Frames(1);
+        var output = player.playerBodyAnimator.PlayableOutputs.FirstOrDefault();
+        weights.Add(output == null ? "end" : output.GetWeight().ToString("0.00"));
+    }
+    Console.WriteLine($"  Smooth Blending {(smooth ? "on " : "off")}: {string.Join(" ", weights)}");
+}
+BlendingSettings.SmoothBlending = true;
+LCInteractionAnimationAPI.TryStartInteraction(new InteractionAnimationRequest { Player = player, PackId = "fades", InteractionId = "station" }, out var station, out _);
+HostScene.Frames(2);
+PrintGraph("station running (exit clip layer held at 0)");
+LCInteractionAnimationAPI.TryBeginInteractionExit(station, out _);
+while (LCInteractionAnimationAPI.IsInteractionActive(station)) { HostScene.Frames(1); PrintGraph("station exit"); }
+
 Directory.Delete(folder, true);
