@@ -39,7 +39,9 @@ public static class HostScene
         round.allPlayerScripts = new PlayerControllerB[playerCount];
         for (int i = 0; i < playerCount; i++) round.allPlayerScripts[i] = NewPlayer("Player" + i, (ulong)i);
         round.localPlayerController = localIndex >= 0 ? round.allPlayerScripts[localIndex] : null;
-        // In first person the game draws the local body for shadows only.
+        // Only the local player's own camera renders; in first person the game draws the local body for shadows only.
+        foreach (PlayerControllerB other in round.allPlayerScripts)
+            if (other != round.localPlayerController) other.gameplayCamera.enabled = false;
         if (round.localPlayerController != null)
             round.localPlayerController.thisPlayerModel.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly;
         return round;

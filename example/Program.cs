@@ -87,4 +87,48 @@ PrintGraph("station running (exit clip layer held at 0)");
 LCInteractionAnimationAPI.TryBeginInteractionExit(station, out _);
 while (LCInteractionAnimationAPI.IsInteractionActive(station)) { HostScene.Frames(1); PrintGraph("station exit"); }
 
+Console.WriteLine("== Special station and props (local player) ==");
+var anchor = new GameObject("Anchor").transform;
+anchor.position = new Vector3(2f, 5f, 0f);
+var propPrefab = new GameObject("WrenchPrefab") { layer = 6 };
+new GameObject("Mesh").AddComponent<MeshRenderer>().transform.SetParent(propPrefab.transform, false);
+var held = new GameObject("HeldFlashlight").AddComponent<GrabbableObject>();
+held.gameObject.AddComponent<MeshRenderer>();
+player.currentlyHeldObjectServer = held;
+var worldCamera = new GameObject("SpectatorCamera").AddComponent<Camera>();
+// A third-person view draws the local body for real, so the body copy has a body to follow.
+player.thisPlayerModel.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
+LCInteractionAnimationAPI.RegisterRuntimePack(new RuntimeInteractionPackBuilder("station")
+    .AddOverlayClip("repair", HostScene.Clip("repair", 1f), o =>
+    {
+        o.Loop = true;
+        o.PropPrefab = propPrefab;
+        o.PropAttachBonePath = "spine/spine.001/spine.002/spine.003/shoulder.R/arm.R_upper/arm.R_lower/hand.R";
+        o.PropLocalPosition = new Vector3(0f, 0.05f, 0f);
+        o.PropLocalEuler = new Vector3(0f, 90f, 0f);
+        o.PropLocalBodyCopy = true;
+        o.PropReleaseSeconds = 0.35f;
+        o.SpecialStation = new SpecialStationOptions { AnchorTransform = anchor, TargetCameraPitch = 10f };
+    }).Build());
+typeof(GameNetcodeStuff.PlayerControllerB).GetField("cameraUp", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(player, 60f);
+LCInteractionAnimationAPI.TryStartInteraction(new InteractionAnimationRequest { Player = player, PackId = "station", InteractionId = "repair" }, out var repair, out reason);
+Console.WriteLine($"start repair -> {repair} '{reason}'; held item shown: {held.GetComponent<MeshRenderer>().enabled}; localArmsMatchCamera: {player.localArmsMatchCamera}");
+LCInteractionAnimationAPI.TryGetPresentationTransforms(repair, out Transform prop, out Transform bodyCopy, out _);
+Console.WriteLine($"  prop under '{prop.parent.name}' pos {prop.localPosition} euler {prop.localEulerAngles} layer {prop.gameObject.layer} (its bone's {prop.parent.gameObject.layer}); body copy under '{bodyCopy.parent.name}' (body-relative path)");
+float CameraUp() => (float)typeof(GameNetcodeStuff.PlayerControllerB).GetField("cameraUp", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(player);
+var copyRenderer = bodyCopy.GetComponentInChildren<MeshRenderer>(true);
+var drawnFor = new System.Collections.Generic.List<string>();
+Action<UnityEngine.Rendering.ScriptableRenderContext, Camera> record = (_, cam) => { if (copyRenderer != null) drawnFor.Add($"{cam.name}:{(copyRenderer.forceRenderingOff ? "off" : "drawn")}"); };
+UnityEngine.Rendering.RenderPipelineManager.beginCameraRendering += record;
+for (int frame = 1; frame <= 19; frame++)
+{
+    drawnFor.Clear();
+    HostScene.Frames(1, 0.02f);
+    if (frame > 3 && frame < 17) continue;
+    Console.WriteLine($"  {frame * 0.02f:0.00}s: body {player.transform.position} cameraUp {CameraUp():0.0} lookRig1 {player.cameraLookRig1.weight:0.00} held shown {held.GetComponent<MeshRenderer>().enabled} prop {(prop != null ? "attached" : "released")} body copy [{string.Join(", ", drawnFor)}]");
+}
+UnityEngine.Rendering.RenderPipelineManager.beginCameraRendering -= record;
+LCInteractionAnimationAPI.TryStopInteraction(repair, InteractionAnimationStopReason.Requested);
+Console.WriteLine($"after stop: lookRig1 {player.cameraLookRig1.weight:0.00} lookRig2 {player.cameraLookRig2.weight:0.00} held item shown {held.GetComponent<MeshRenderer>().enabled} localArmsMatchCamera {player.localArmsMatchCamera}");
+
 Directory.Delete(folder, true);
