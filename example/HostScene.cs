@@ -96,3 +96,21 @@ public static class HostScene
         for (int i = 0; i < count; i++) EngineHost.RunFrame(deltaTime);
     }
 }
+
+/// <summary>
+/// The game's own body animation for one bone: while no interaction graph drives the body, it writes
+/// the vanilla pose every frame. It runs after the exit blend's pass at the head of PreLateUpdate and
+/// before the blend's LateUpdate, where Unity's animator writes.
+/// </summary>
+[DefaultExecutionOrder(-32000)]
+public sealed class VanillaAnimation : MonoBehaviour
+{
+    public Animator Body;
+    public Transform Bone;
+    public Quaternion Pose;
+
+    private void LateUpdate()
+    {
+        if (Body.PlayableOutputs.Count == 0) Bone.localRotation = Pose;
+    }
+}

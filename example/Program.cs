@@ -131,4 +131,24 @@ UnityEngine.Rendering.RenderPipelineManager.beginCameraRendering -= record;
 LCInteractionAnimationAPI.TryStopInteraction(repair, InteractionAnimationStopReason.Requested);
 Console.WriteLine($"after stop: lookRig1 {player.cameraLookRig1.weight:0.00} lookRig2 {player.cameraLookRig2.weight:0.00} held item shown {held.GetComponent<MeshRenderer>().enabled} localArmsMatchCamera {player.localArmsMatchCamera}");
 
+Console.WriteLine("== Exit pose blend back to the vanilla pose ==");
+Transform arm = player.playerBodyAnimator.transform.Find("spine/spine.001/spine.002/spine.003/shoulder.R/arm.R_upper");
+var vanilla = player.gameObject.AddComponent<VanillaAnimation>();
+(vanilla.Body, vanilla.Bone, vanilla.Pose) = (player.playerBodyAnimator, arm, Quaternion.Euler(0f, 0f, 10f));
+foreach (bool smooth in new[] { true, false })
+{
+    BlendingSettings.SmoothBlending = smooth;
+    LCInteractionAnimationAPI.TryStartInteraction(new InteractionAnimationRequest { Player = player, PackId = "demo.pack", InteractionId = "idle_loop" }, out var pose, out _);
+    HostScene.Frames(2);
+    arm.localRotation = Quaternion.Euler(80f, 0f, 0f); // the pose the interaction clip wrote
+    LCInteractionAnimationAPI.TryStopInteraction(pose, InteractionAnimationStopReason.Requested);
+    Console.WriteLine($"Smooth Blending = {smooth}: stopped at arm euler {arm.localEulerAngles}, live blends {NorlaTra.InteractionAnimationApi.Presenters.ExitPoseBlend.LiveCount}");
+    for (int frame = 1; frame <= 7; frame++)
+    {
+        HostScene.Frames(1, 0.05f);
+        Console.WriteLine($"  {frame * 0.05f:0.00}s: arm euler {arm.localEulerAngles} live blends {NorlaTra.InteractionAnimationApi.Presenters.ExitPoseBlend.LiveCount}");
+    }
+}
+BlendingSettings.SmoothBlending = true;
+
 Directory.Delete(folder, true);
