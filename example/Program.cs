@@ -3,6 +3,7 @@ using System;
 using System.IO;
 using System.Linq;
 using NorlaTra.InteractionAnimationApi;
+using NorlaTra.InteractionAnimationApi.Networking;
 using UnityEngine;
 using UnityEngine.Playables;
 
@@ -150,5 +151,58 @@ foreach (bool smooth in new[] { true, false })
     }
 }
 BlendingSettings.SmoothBlending = true;
+
+Console.WriteLine("== Network sync: a server and two clients, each with its own copy of the round ==");
+LCInteractionAnimationAPI.RegisterRuntimePack(new RuntimeInteractionPackBuilder("net.pack")
+    .AddOverlayClip("carry", HostScene.Clip("carry", 1f), o => { o.Loop = true; o.FadeInSeconds = 0.2f; o.FadeOutSeconds = 0.2f; }).Build());
+var server = new GameObject("ServerNetworkManager").AddComponent<Unity.Netcode.NetworkManager>();
+var client1 = new GameObject("Client1NetworkManager").AddComponent<Unity.Netcode.NetworkManager>();
+var client2 = new GameObject("Client2NetworkManager").AddComponent<Unity.Netcode.NetworkManager>();
+server.StartServer();
+client1.StartClient(server);
+client2.StartClient(server);
+var peers = new[] { (Name: "server", Manager: server, Round: HostScene.NewRound(3, 0)), (Name: "client 1", Manager: client1, Round: HostScene.NewRound(3, 1)), (Name: "client 2", Manager: client2, Round: HostScene.NewRound(3, 2)) };
+void On(int peer) { StartOfRound.Instance = peers[peer].Round; Unity.Netcode.NetworkManager.Singleton = peers[peer].Manager; }
+string Copies(int target) => string.Join(", ", peers.Select(p =>
+{
+    var output = p.Round.allPlayerScripts[target].playerBodyAnimator.PlayableOutputs.FirstOrDefault();
+    return $"{p.Name}: {(output == null ? "vanilla" : $"overlay w={output.GetWeight():0.00}")}";
+}));
+void Deliver(int peer, int max = int.MaxValue)
+{
+    On(peer);
+    Console.WriteLine($"  {peers[peer].Name} handled {peers[peer].Manager.DeliverPending(max)} packet(s)");
+}
+for (int peer = 0; peer < peers.Length; peer++) { On(peer); Console.WriteLine($"{peers[peer].Name} (client id {peers[peer].Manager.LocalClientId}) registered: {LCInteractionNetworkSync.EnsureRegistered()}"); }
+On(1);
+LCInteractionNetworkSync.TryStartSynced(new InteractionAnimationRequest { Player = peers[1].Round.allPlayerScripts[1], PackId = "net.pack", InteractionId = "carry" }, out var carry, out reason);
+Console.WriteLine($"client 1 TryStartSynced(its player 1) -> {carry} '{reason}'");
+Deliver(0);
+HostScene.Frames(1);
+Console.WriteLine($"  player 1 after a frame: {Copies(1)}");
+On(1);
+Console.WriteLine($"client 1 TryBeginExitSynced -> {LCInteractionNetworkSync.TryBeginExitSynced(carry, out reason)} '{reason}'");
+Deliver(0);
+HostScene.Frames(1);
+Console.WriteLine($"  player 1 after a frame: {Copies(1)}");
+On(1);
+Console.WriteLine($"client 1 TryStopSynced -> {LCInteractionNetworkSync.TryStopSynced(carry, InteractionAnimationStopReason.Requested)}");
+Deliver(0);
+Console.WriteLine($"  player 1: {Copies(1)}");
+Console.WriteLine("client 2 now takes, one by one, the three packets the server relayed to it (in the game each peer is its own process; here they take turns):");
+for (int packet = 0; packet < 3; packet++)
+{
+    Deliver(2, 1);
+    HostScene.Frames(1);
+    Console.WriteLine($"  player 1 after a frame: {Copies(1)}");
+}
+On(1);
+LCInteractionNetworkSync.TryStartSynced(new InteractionAnimationRequest { Player = peers[1].Round.allPlayerScripts[2], PackId = "net.pack", InteractionId = "carry" }, out var foreign, out _);
+Console.WriteLine("client 1 TryStartSynced(client 2's player 2):");
+Deliver(0);
+Deliver(2);
+HostScene.Frames(1);
+Console.WriteLine($"  player 2 after a frame: {Copies(2)} (the server dropped it: sender 1 may not drive player 2)");
+LCInteractionAnimationAPI.TryStopInteraction(foreign, InteractionAnimationStopReason.Requested);
 
 Directory.Delete(folder, true);

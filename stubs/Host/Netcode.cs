@@ -74,12 +74,12 @@ namespace Unity.Netcode
             target.inbox.Enqueue((LocalClientId, name, bytes));
         }
 
-        /// <summary>Host call: makes this manager the Singleton and delivers its waiting messages.</summary>
-        public int DeliverPending()
+        /// <summary>Host call: makes this manager the Singleton and delivers up to max waiting messages.</summary>
+        public int DeliverPending(int max = int.MaxValue)
         {
             Singleton = this;
             int count = 0;
-            while (inbox.Count > 0)
+            while (inbox.Count > 0 && count < max)
             {
                 var (sender, name, bytes) = inbox.Dequeue();
                 count++;
