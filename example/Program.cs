@@ -205,4 +205,22 @@ HostScene.Frames(1);
 Console.WriteLine($"  player 2 after a frame: {Copies(2)} (the server dropped it: sender 1 may not drive player 2)");
 LCInteractionAnimationAPI.TryStopInteraction(foreign, InteractionAnimationStopReason.Requested);
 
+Console.WriteLine("== Manifest parsing and validation ==");
+string validManifest = @"{ ""schemaVersion"": 2, ""interactionId"": ""open_locker"", ""durationSeconds"": 1.5,
+  ""body"": { ""enabled"": true, ""fullBodyLayer"": ""LockerBody"", ""fullBodyLayerWeight"": 0.8,
+    ""layers"": [ { ""name"": ""LockerArms"", ""viewers"": [""localFirstPerson"", ""remote""], ""weight"": 0.5, ""yieldTo"": [""sprint""] },
+                  { ""name"": ""LockerHead"" } ] } }";
+bool parsed = NorlaTra.InteractionAnimationApi.Authoring.InteractionAnimationManifest.TryParse(validManifest, out var manifest, out reason);
+Console.WriteLine($"valid manifest -> {parsed} '{reason}': {manifest.interactionId}, {manifest.durationSeconds}s, prop enabled {manifest.body.prop.enabled} (default kept)");
+foreach (var spec in NorlaTra.InteractionAnimationApi.Authoring.InteractionAnimationLayerSpecs.Resolve(manifest.body))
+    Console.WriteLine($"  layer {spec.Name}: viewers {spec.Viewers}, weight {spec.Weight}, yields to {spec.Yield}");
+foreach (var (label, json) in new[]
+{
+    ("empty text", "  "),
+    ("broken JSON", @"{ ""schemaVersion"": 2, ""interactionId"": "),
+    ("reserved layer name", @"{ ""schemaVersion"": 2, ""interactionId"": ""wave"", ""body"": { ""layers"": [ { ""name"": ""UpperBodyEmotes"" } ] } }"),
+    ("unknown viewer", @"{ ""schemaVersion"": 2, ""interactionId"": ""wave"", ""body"": { ""layers"": [ { ""name"": ""Wave"", ""viewers"": [""Remote""] } ] } }"),
+})
+    Console.WriteLine($"{label} -> {NorlaTra.InteractionAnimationApi.Authoring.InteractionAnimationManifest.TryParse(json, out _, out reason)} '{reason}'");
+
 Directory.Delete(folder, true);
