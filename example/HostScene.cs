@@ -29,6 +29,9 @@ public static class HostScene
         Paths.ConfigPath = configFolder;
         string cfg = Path.Combine(configFolder, InteractionAnimationApiPlugin.Guid + ".cfg");
         if (cfgText != null) File.WriteAllText(cfg, cfgText);
+        // BepInEx loads every plug-in in the folder, the avatar providers among them.
+        _ = typeof(ModelReplacement.BodyReplacementBase).Assembly;
+        _ = typeof(OomJan.BetterLethalVRM.BetterLethalVRMManager).Assembly;
         return Chainloader.LoadPlugin(typeof(InteractionAnimationApiPlugin));
     }
 
@@ -87,6 +90,75 @@ public static class HostScene
         player.localVisor = new GameObject("LocalVisor").transform;
         player.localVisorTargetPoint = camera;
         return player;
+    }
+
+    private static readonly (string Vanilla, HumanBodyBones Human)[] HumanoidMap =
+    {
+        ("spine", HumanBodyBones.Hips), ("spine.001", HumanBodyBones.Spine), ("spine.002", HumanBodyBones.Chest),
+        ("spine.003", HumanBodyBones.UpperChest), ("spine.004", HumanBodyBones.Head),
+        ("shoulder.R", HumanBodyBones.RightShoulder), ("arm.R_upper", HumanBodyBones.RightUpperArm), ("arm.R_lower", HumanBodyBones.RightLowerArm),
+        ("hand.R", HumanBodyBones.RightHand), ("finger1.R", HumanBodyBones.RightThumbProximal), ("finger1.R.001", HumanBodyBones.RightThumbDistal),
+        ("shoulder.L", HumanBodyBones.LeftShoulder), ("arm.L_upper", HumanBodyBones.LeftUpperArm), ("arm.L_lower", HumanBodyBones.LeftLowerArm),
+        ("hand.L", HumanBodyBones.LeftHand), ("finger1.L", HumanBodyBones.LeftThumbProximal), ("finger1.L.001", HumanBodyBones.LeftThumbDistal),
+        ("thigh.L", HumanBodyBones.LeftUpperLeg), ("shin.L", HumanBodyBones.LeftLowerLeg), ("foot.L", HumanBodyBones.LeftFoot), ("toe.L", HumanBodyBones.LeftToes),
+        ("thigh.R", HumanBodyBones.RightUpperLeg), ("shin.R", HumanBodyBones.RightLowerLeg), ("foot.R", HumanBodyBones.RightFoot), ("toe.R", HumanBodyBones.RightToes)
+    };
+
+    /// <summary>
+    /// What the avatar provider does when a player wears a replacement body: a humanoid rig with its own
+    /// bone names and proportions, each arm bone with a rotation offset, skinned by one mesh, and an
+    /// updater that poses it from the vanilla bones.
+    /// </summary>
+    public static ModelReplacement.BodyReplacementBase WearReplacementBody(PlayerControllerB player)
+    {
+        var (model, pairs) = BuildAvatar(player);
+        var replacement = player.gameObject.AddComponent<ModelReplacement.BodyReplacementBase>();
+        replacement.replacementModel = model;
+        replacement.avatar = new ModelReplacement.AvatarBodyUpdater.AvatarUpdater(pairs);
+        return replacement;
+    }
+
+    /// <summary>The VRM provider's way: its manager keeps the player's VRM model by Steam id.</summary>
+    public static OomJan.BetterLethalVRM.BetterLethalVRMInstance WearVrmBody(PlayerControllerB player, OomJan.BetterLethalVRM.BetterLethalVRMManager manager)
+    {
+        var (model, pairs) = BuildAvatar(player);
+        var instance = new OomJan.BetterLethalVRM.BetterLethalVRMInstance
+            { Vrm10Instance = model.GetComponent<Animator>(), Renderers = model.GetComponentsInChildren<Renderer>(true), BonePairs = pairs };
+        manager.Instances[player.playerSteamId] = instance;
+        return instance;
+    }
+
+    private static (GameObject, System.Collections.Generic.List<(Transform, Transform)>) BuildAvatar(PlayerControllerB player)
+    {
+        var model = new GameObject("ReplacementModel");
+        model.transform.SetParent(player.transform, false);
+        var animator = model.AddComponent<Animator>();
+        var pairs = new System.Collections.Generic.List<(Transform, Transform)>();
+        var bones = new System.Collections.Generic.List<Transform>();
+        void Copy(Transform vanilla, Transform parent)
+        {
+            for (int i = 0; i < vanilla.childCount; i++)
+            {
+                Transform child = vanilla.GetChild(i);
+                int index = System.Array.FindIndex(HumanoidMap, m => m.Vanilla == child.name);
+                if (index < 0) continue;
+                var bone = new GameObject("Avatar_" + HumanoidMap[index].Human).transform;
+                bone.SetParent(parent, false);
+                bone.localPosition = child.localPosition * 1.2f;
+                if (child.name.StartsWith("arm.") || child.name.StartsWith("finger"))
+                    bone.gameObject.AddComponent<ModelReplacement.AvatarBodyUpdater.RotationOffset>().offset = Quaternion.Euler(0f, 0f, 90f);
+                animator.SetHumanBone(HumanoidMap[index].Human, bone);
+                pairs.Add((child, bone));
+                bones.Add(bone);
+                Copy(child, bone);
+            }
+        }
+        Copy(player.playerBodyAnimator.transform, model.transform);
+        var skin = new GameObject("Body").AddComponent<SkinnedMeshRenderer>();
+        skin.transform.SetParent(model.transform, false);
+        skin.bones = bones.ToArray();
+        skin.sharedMesh = new Mesh { bindposes = bones.ConvertAll(b => b.localToWorldMatrix.inverse).ToArray() };
+        return (model, pairs);
     }
 
     public static AnimationClip Clip(string name, float length) => new AnimationClip { name = name, length = length };

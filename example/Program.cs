@@ -223,4 +223,45 @@ foreach (var (label, json) in new[]
 })
     Console.WriteLine($"{label} -> {NorlaTra.InteractionAnimationApi.Authoring.InteractionAnimationManifest.TryParse(json, out _, out reason)} '{reason}'");
 
+Console.WriteLine("== Custom avatar posed from the vanilla skeleton ==");
+round = HostScene.NewRound(2);
+var wearer = round.allPlayerScripts[1];
+var replacement = HostScene.WearReplacementBody(wearer);
+var syncRunner = (Behaviour)UnityEngine.Object.FindObjectOfType(typeof(NorlaTra.InteractionAnimationApi.Presenters.ExternalModelSyncRunner));
+Transform vanillaArm = wearer.playerBodyAnimator.transform.Find("spine/spine.001/spine.002/spine.003/shoulder.R/arm.R_upper");
+Transform vanillaThumb = vanillaArm.Find("arm.R_lower/hand.R/finger1.R");
+var avatarAnimator = replacement.replacementModel.GetComponent<Animator>();
+Transform avatarArm = avatarAnimator.GetBoneTransform(HumanBodyBones.RightUpperArm), avatarThumb = avatarAnimator.GetBoneTransform(HumanBodyBones.RightThumbProximal);
+Transform avatarHand = avatarAnimator.GetBoneTransform(HumanBodyBones.RightHand);
+Vector3 handBindLocal = avatarHand.localPosition;
+var wearerVanilla = wearer.gameObject.AddComponent<VanillaAnimation>();
+(wearerVanilla.Body, wearerVanilla.Bone, wearerVanilla.Pose) = (wearer.playerBodyAnimator, vanillaArm, Quaternion.Euler(0f, 0f, 10f));
+HostScene.Frames(4); // earlier exit blends run out
+void PrintAvatar(string label) => Console.WriteLine($"  {label}: avatar arm {avatarArm.rotation.eulerAngles} thumb {avatarThumb.rotation.eulerAngles} hand local {avatarHand.localPosition} | vanilla arm x offset {(vanillaArm.rotation * Quaternion.Euler(0f, 0f, 90f)).eulerAngles} thumb x offset {(vanillaThumb.rotation * Quaternion.Euler(0f, 0f, 90f)).eulerAngles}; sync runner {(syncRunner.enabled ? "on" : "off")}");
+PrintAvatar("before");
+LCInteractionAnimationAPI.TryStartInteraction(new InteractionAnimationRequest { Player = wearer, PackId = "demo.pack", InteractionId = "idle_loop" }, out var worn, out reason);
+Console.WriteLine($"start idle_loop on {wearer.name} (remote, replacement body) -> {worn} '{reason}'");
+vanillaArm.localRotation = Quaternion.Euler(80f, 0f, 0f); // the pose the interaction clip wrote
+vanillaThumb.localRotation = Quaternion.Euler(0f, 30f, 0f);
+HostScene.Frames(1);
+PrintAvatar("after a frame");
+avatarHand.localPosition += new Vector3(0f, 0.05f, 0f); // stretched during the interaction
+LCInteractionAnimationAPI.TryStopInteraction(worn, InteractionAnimationStopReason.Requested);
+PrintAvatar("at stop");
+HostScene.Frames(4);
+PrintAvatar("after the exit blend");
+Console.WriteLine($"  hand back at its bind-local position: {avatarHand.localPosition == handBindLocal}");
+
+var vrmManager = new GameObject("BetterLethalVRM").AddComponent<OomJan.BetterLethalVRM.BetterLethalVRMManager>();
+var vrmWearer = HostScene.NewPlayer("Player2", 2);
+round.allPlayerScripts = new[] { round.allPlayerScripts[0], wearer, vrmWearer };
+var vrm = HostScene.WearVrmBody(vrmWearer, vrmManager);
+Transform vrmArm = ((Component)vrm.Vrm10Instance).GetComponent<Animator>().GetBoneTransform(HumanBodyBones.RightUpperArm);
+Transform vrmVanillaArm = vrmWearer.playerBodyAnimator.transform.Find("spine/spine.001/spine.002/spine.003/shoulder.R/arm.R_upper");
+LCInteractionAnimationAPI.TryStartInteraction(new InteractionAnimationRequest { Player = vrmWearer, PackId = "demo.pack", InteractionId = "idle_loop" }, out var vrmWorn, out reason);
+vrmVanillaArm.localRotation = Quaternion.Euler(0f, 45f, 0f);
+HostScene.Frames(1);
+Console.WriteLine($"VRM body on {vrmWearer.name} ('{reason}'): after a frame VRM arm {vrmArm.rotation.eulerAngles}, vanilla arm {vrmVanillaArm.rotation.eulerAngles}; custom model seen: {NorlaTra.InteractionAnimationApi.Presenters.ExternalPlayerModelBridge.HasActiveCustomModel(vrmWearer)}");
+LCInteractionAnimationAPI.TryStopInteraction(vrmWorn, InteractionAnimationStopReason.Requested);
+
 Directory.Delete(folder, true);

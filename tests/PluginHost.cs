@@ -18,6 +18,10 @@ internal sealed class PluginHost : IDisposable
 
     public void Dispose()
     {
+        // The API's sessions outlive an unload (the game unloads plug-ins only at exit), so a test's
+        // leftover interactions are dropped here and don't tick into the next test.
+        ((System.Collections.IList)typeof(NorlaTra.InteractionAnimationApi.LCInteractionAnimationAPI)
+            .GetField("Sessions", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
         UnityEngine.Object.DestroyImmediate(Plugin);
         Directory.Delete(Folder, true);
     }
