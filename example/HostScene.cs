@@ -92,18 +92,6 @@ public static class HostScene
         return player;
     }
 
-    private static readonly (string Vanilla, HumanBodyBones Human)[] HumanoidMap =
-    {
-        ("spine", HumanBodyBones.Hips), ("spine.001", HumanBodyBones.Spine), ("spine.002", HumanBodyBones.Chest),
-        ("spine.003", HumanBodyBones.UpperChest), ("spine.004", HumanBodyBones.Head),
-        ("shoulder.R", HumanBodyBones.RightShoulder), ("arm.R_upper", HumanBodyBones.RightUpperArm), ("arm.R_lower", HumanBodyBones.RightLowerArm),
-        ("hand.R", HumanBodyBones.RightHand), ("finger1.R", HumanBodyBones.RightThumbProximal), ("finger1.R.001", HumanBodyBones.RightThumbDistal),
-        ("shoulder.L", HumanBodyBones.LeftShoulder), ("arm.L_upper", HumanBodyBones.LeftUpperArm), ("arm.L_lower", HumanBodyBones.LeftLowerArm),
-        ("hand.L", HumanBodyBones.LeftHand), ("finger1.L", HumanBodyBones.LeftThumbProximal), ("finger1.L.001", HumanBodyBones.LeftThumbDistal),
-        ("thigh.L", HumanBodyBones.LeftUpperLeg), ("shin.L", HumanBodyBones.LeftLowerLeg), ("foot.L", HumanBodyBones.LeftFoot), ("toe.L", HumanBodyBones.LeftToes),
-        ("thigh.R", HumanBodyBones.RightUpperLeg), ("shin.R", HumanBodyBones.RightLowerLeg), ("foot.R", HumanBodyBones.RightFoot), ("toe.R", HumanBodyBones.RightToes)
-    };
-
     /// <summary>
     /// What the avatar provider does when a player wears a replacement body: a humanoid rig with its own
     /// bone names and proportions, each arm bone with a rotation offset, skinned by one mesh, and an
@@ -140,14 +128,13 @@ public static class HostScene
             for (int i = 0; i < vanilla.childCount; i++)
             {
                 Transform child = vanilla.GetChild(i);
-                int index = System.Array.FindIndex(HumanoidMap, m => m.Vanilla == child.name);
-                if (index < 0) continue;
-                var bone = new GameObject("Avatar_" + HumanoidMap[index].Human).transform;
+                if (!NorlaTra.InteractionAnimationApi.Presenters.ExternalPlayerModelBridge.TryMapBoneNameToHumanBone(child.name, out HumanBodyBones human, out _, out _)) continue;
+                var bone = new GameObject("Avatar_" + human).transform;
                 bone.SetParent(parent, false);
                 bone.localPosition = child.localPosition * 1.2f;
                 if (child.name.StartsWith("arm.") || child.name.StartsWith("finger"))
                     bone.gameObject.AddComponent<ModelReplacement.AvatarBodyUpdater.RotationOffset>().offset = Quaternion.Euler(0f, 0f, 90f);
-                animator.SetHumanBone(HumanoidMap[index].Human, bone);
+                animator.SetHumanBone(human, bone);
                 pairs.Add((child, bone));
                 bones.Add(bone);
                 Copy(child, bone);
