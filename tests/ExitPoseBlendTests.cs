@@ -1,11 +1,8 @@
 using System;
-using System.Linq;
 using GameNetcodeStuff;
 using NorlaTra.InteractionAnimationApi;
 using NorlaTra.InteractionAnimationApi.Presenters;
 using UnityEngine;
-using UnityEngine.LowLevel;
-using UnityEngine.PlayerLoop;
 using Xunit;
 
 public sealed class ExitPoseBlendTests : IDisposable
@@ -67,20 +64,5 @@ public sealed class ExitPoseBlendTests : IDisposable
         Assert.Equal(0, ExitPoseBlend.LiveCount);
         HostScene.Frames(1, 0.05f);
         Assert.True(Quaternion.Angle(arm.localRotation, vanillaPose) < 0.01f);
-    }
-
-    private static PlayerLoopSystem[] PreLateUpdateSystems() =>
-        PlayerLoop.GetCurrentPlayerLoop().subSystemList.First(s => s.type == typeof(PreLateUpdate)).subSystemList;
-
-    [Fact]
-    public void Pass_is_installed_once_at_the_head_of_PreLateUpdate_and_removed_on_unload()
-    {
-        Type pass = typeof(ExitPoseBlendPlayerLoop.ExitPoseBlendBeforeAnimationPass);
-        Assert.True(ExitPoseBlendPlayerLoop.Install());
-        Assert.True(ExitPoseBlendPlayerLoop.EnsureInstalled());
-        Assert.Single(PreLateUpdateSystems(), s => s.type == pass);
-        Assert.Equal(pass, PreLateUpdateSystems()[0].type);
-        UnityEngine.Object.DestroyImmediate(host.Plugin);
-        Assert.DoesNotContain(PreLateUpdateSystems(), s => s.type == pass);
     }
 }

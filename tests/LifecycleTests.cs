@@ -49,6 +49,18 @@ public sealed class LifecycleTests : IDisposable
     }
 
     [Fact]
+    public void A_pack_registers_and_a_second_pack_under_its_id_replaces_it()
+    {
+        Assert.True(LCInteractionAnimationAPI.RegisterRuntimePack(new RuntimeInteractionPackBuilder("q").AddOverlayClip("first", HostScene.Clip("f", 1f)).Build()));
+        Start(new InteractionAnimationRequest { Player = player, PackId = "q", InteractionId = "first" });
+        Assert.True(LCInteractionAnimationAPI.RegisterRuntimePack(new RuntimeInteractionPackBuilder("q").AddOverlayClip("second", HostScene.Clip("s", 1f)).Build()));
+        LCInteractionAnimationAPI.TryStartInteraction(new InteractionAnimationRequest { Player = player, PackId = "q", InteractionId = "first" }, out _, out string reason);
+        Assert.Equal("unknown_interaction", reason);
+        Assert.False(LCInteractionAnimationAPI.RegisterRuntimePack(null));
+        Assert.False(LCInteractionAnimationAPI.RegisterRuntimePack(new RuntimeInteractionPackBuilder(" ").Build()));
+    }
+
+    [Fact]
     public void Failed_starts_give_their_reason()
     {
         string Reason(InteractionAnimationRequest r) { LCInteractionAnimationAPI.TryStartInteraction(r, out _, out string reason); return reason; }

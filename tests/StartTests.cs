@@ -21,6 +21,7 @@ public class StartTests
             Assert.Contains("Smooth Blending = false", cfg);
             Assert.Contains("Enable Compatibility = true", cfg);
             Assert.True(ExitPoseBlendPlayerLoop.Install());
+            Assert.True(ExitPoseBlendPlayerLoop.EnsureInstalled());
             PlayerLoopSystem phase = PlayerLoop.GetCurrentPlayerLoop().subSystemList.Single(p => p.type == typeof(UnityEngine.PlayerLoop.PreLateUpdate));
             Assert.Equal(typeof(ExitPoseBlendPlayerLoop.ExitPoseBlendBeforeAnimationPass), phase.subSystemList[0].type);
             Assert.Single(phase.subSystemList, s => s.type == typeof(ExitPoseBlendPlayerLoop.ExitPoseBlendBeforeAnimationPass));

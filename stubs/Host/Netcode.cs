@@ -60,13 +60,6 @@ namespace Unity.Netcode
             return true;
         }
 
-        public void Shutdown()
-        {
-            IsListening = false;
-            server?.connected.Remove(LocalClientId);
-            server?.peers.Remove(LocalClientId);
-        }
-
         internal void Send(string name, ulong recipient, byte[] bytes)
         {
             NetworkManager hub = IsServer ? this : server;

@@ -69,10 +69,8 @@ namespace UnityEngine
     public sealed class Light : Behaviour { }
     public sealed class AudioSource : Behaviour { }
     public class Collider : Component { }
-    public sealed class BoxCollider : Collider { }
     public sealed class Rigidbody : Component { }
     public class Joint : Component { }
-    public sealed class FixedJoint : Joint { }
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 
@@ -100,18 +98,15 @@ namespace UnityEngine
     public sealed class AvatarMask : Object
     {
         private string[] paths = Array.Empty<string>();
-        private bool[] active = Array.Empty<bool>();
 
         public int transformCount
         {
             get => paths.Length;
-            set { Array.Resize(ref paths, value); Array.Resize(ref active, value); }
+            set => Array.Resize(ref paths, value);
         }
 
         public void SetTransformPath(int index, string path) => paths[index] = path;
-        public void SetTransformActive(int index, bool value) => active[index] = value;
-        public string GetTransformPath(int index) => paths[index];
-        public bool GetTransformActive(int index) => active[index];
+        public void SetTransformActive(int index, bool value) { }
     }
 
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
@@ -183,6 +178,7 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Events
 {
+    // Kept so this namespace exists in the assembly: CameraRotationPin has `using UnityEngine.Events;`.
     public delegate void UnityAction();
 }
 

@@ -74,18 +74,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public bool activeInHierarchy => activeSelf && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
-        public void SetActive(bool value)
-        {
-            if (activeSelf == value) return;
-            var before = AllBehaviours().Where(b => b.isActiveAndEnabled).ToList();
-            activeSelf = value;
-            var after = AllBehaviours().Where(b => b.isActiveAndEnabled).ToList();
-            foreach (var b in before.Except(after)) b.Send("OnDisable");
-            foreach (var b in after.Except(before)) b.Send("OnEnable");
-        }
-
-        private IEnumerable<Behaviour> AllBehaviours() => GetComponentsInChildren<Behaviour>(true);
-
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public Component AddComponent(Type type)

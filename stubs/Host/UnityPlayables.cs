@@ -16,17 +16,15 @@ namespace UnityEngine.Playables
         internal bool Destroyed;
         public double Time;
         public double Speed = 1d;
-        public AnimationClip Clip;
         public PlayableNode[] Inputs = Array.Empty<PlayableNode>();
         public float[] Weights = Array.Empty<float>();
-        public bool[] Additive = Array.Empty<bool>();
         public AvatarMask[] Masks = Array.Empty<AvatarMask>();
         public bool ApplyFootIK = true;
 
         internal void Resize(int count)
         {
             Array.Resize(ref Inputs, count); Array.Resize(ref Weights, count);
-            Array.Resize(ref Additive, count); Array.Resize(ref Masks, count);
+            Array.Resize(ref Masks, count);
         }
     }
 
@@ -63,7 +61,6 @@ namespace UnityEngine.Playables
         public bool IsValid() => data != null && !data.Destroyed;
         public void SetTimeUpdateMode(DirectorUpdateMode mode) => data.Mode = mode;
         public void Play() => data.Playing = true;
-        public bool IsPlaying() => IsValid() && data.Playing;
 
         public void Destroy()
         {
@@ -128,14 +125,9 @@ namespace UnityEngine.Animations
         public PlayableNode Node { get; private set; }
 
         public static AnimationClipPlayable Create(PlayableGraph graph, AnimationClip clip)
-        {
-            PlayableNode n = graph.NewNode(0);
-            n.Clip = clip;
-            return new AnimationClipPlayable { Node = n };
-        }
+            => new AnimationClipPlayable { Node = graph.NewNode(0) };
 
         public void SetApplyFootIK(bool value) => Node.ApplyFootIK = value;
-        public AnimationClip GetAnimationClip() => Node.Clip;
     }
 
     public struct AnimationLayerMixerPlayable : IPlayable
@@ -145,8 +137,7 @@ namespace UnityEngine.Animations
         public static AnimationLayerMixerPlayable Create(PlayableGraph graph, int inputCount)
             => new AnimationLayerMixerPlayable { Node = graph.NewNode(inputCount) };
 
-        public void SetLayerAdditive(uint layerIndex, bool value) => Node.Additive[layerIndex] = value;
-        public bool IsLayerAdditive(uint layerIndex) => Node.Additive[layerIndex];
+        public void SetLayerAdditive(uint layerIndex, bool value) { }
         public void SetLayerMaskFromAvatarMask(uint layerIndex, AvatarMask mask) => Node.Masks[layerIndex] = mask;
     }
 
