@@ -59,7 +59,6 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
-        private bool activeSelf = true;
         public int layer { get; set; }
         public Transform transform { get; }
 
@@ -72,7 +71,7 @@ namespace UnityEngine
         }
 
         public GameObject gameObject => this;
-        public bool activeInHierarchy => activeSelf && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -103,7 +102,7 @@ namespace UnityEngine
 
         internal GameObject CloneUnder(Transform parent)
         {
-            var copy = new GameObject(name) { layer = layer, activeSelf = activeSelf };
+            var copy = new GameObject(name) { layer = layer };
             copy.transform.SetParent(parent, false);
             copy.transform.localPosition = transform.localPosition;
             copy.transform.localRotation = transform.localRotation;
