@@ -2,7 +2,8 @@
  * Public facade of the API. Packs are registered once; a request's PackId and InteractionId find
  * the entry, which is played through a PlayableOverlayPresenter. Sessions are kept per handle and
  * ticked by the plug-in every Update. On one player, RejectIfBusy refuses a new start, and
- * PreemptByPriority stops (or suspends) a running session of lower priority. A suspended session
+ * PreemptByPriority stops (or suspends) a running session of lower priority; the request's
+ * policy, priority and suspend flag fall back to the entry's options where left at default. A suspended session
  * resumes once its player is free for the entry's ResumeSettleSeconds.
  */
 using System;
@@ -50,16 +51,16 @@ namespace NorlaTra.InteractionAnimationApi
             Session busy = Sessions.FirstOrDefault(s => !s.Suspended && ReferenceEquals(s.Request.Player, request.Player));
             if (busy != null)
             {
-                if (request.ConflictPolicy == InteractionAnimationConflictPolicy.RejectIfBusy)
+                if (session.ConflictPolicy == InteractionAnimationConflictPolicy.RejectIfBusy)
                     reason = "conflict.player_busy";
-                else if ((int)request.Priority <= (int)busy.Request.Priority)
+                else if ((int)session.Priority <= (int)busy.Priority)
                     reason = "conflict.priority_not_higher";
                 if (!string.IsNullOrEmpty(reason))
                 {
                     session.Presenter.AbortPreflight();
                     return false;
                 }
-                if (busy.Request.SuspendWhenPreempted)
+                if (busy.SuspendWhenPreempted)
                     Suspend(busy);
                 else
                     StopSession(busy, InteractionAnimationStopReason.Preempted);
@@ -232,11 +233,19 @@ namespace NorlaTra.InteractionAnimationApi
                 Handle = handle;
                 Request = request;
                 Entry = entry;
+                // A request value left at its default takes the one the entry's options set.
+                RuntimeOverlayPayload payload = entry.OverlayPayload;
+                ConflictPolicy = request.ConflictPolicy == InteractionAnimationConflictPolicy.PreemptByPriority ? payload.ConflictPolicy : request.ConflictPolicy;
+                Priority = request.Priority == InteractionAnimationPriority.AbilityAction ? payload.Priority : request.Priority;
+                SuspendWhenPreempted = request.SuspendWhenPreempted || payload.SuspendWhenPreempted;
             }
 
             internal InteractionAnimationHandle Handle { get; }
             internal InteractionAnimationRequest Request { get; }
             internal RuntimeInteractionEntry Entry { get; }
+            internal InteractionAnimationConflictPolicy ConflictPolicy { get; }
+            internal InteractionAnimationPriority Priority { get; }
+            internal bool SuspendWhenPreempted { get; }
             internal PlayableOverlayPresenter Presenter { get; set; } = new PlayableOverlayPresenter();
             internal List<Action<InteractionAnimationViewer, float>> Callbacks { get; } = new List<Action<InteractionAnimationViewer, float>>();
             internal bool Suspended { get; set; }

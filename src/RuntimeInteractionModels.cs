@@ -87,7 +87,10 @@ namespace NorlaTra.InteractionAnimationApi
                 InitialLayerWeights != null ? (float[])InitialLayerWeights.Clone() : Array.Empty<float>(),
                 LayerAdditive != null ? (bool[])LayerAdditive.Clone() : Array.Empty<bool>(),
                 SpecialStation?.ToConfig(),
-                ResumeSettleSeconds);
+                ResumeSettleSeconds,
+                Priority,
+                ConflictPolicy,
+                SuspendWhenPreempted);
         }
     }
 
@@ -221,7 +224,10 @@ namespace NorlaTra.InteractionAnimationApi
             float[] initialLayerWeights = null,
             bool[] layerAdditive = null,
             RuntimeSpecialStationConfig specialStation = null,
-            float resumeSettleSeconds = 0.25f)
+            float resumeSettleSeconds = 0.25f,
+            InteractionAnimationPriority priority = InteractionAnimationPriority.AbilityAction,
+            InteractionAnimationConflictPolicy conflictPolicy = InteractionAnimationConflictPolicy.PreemptByPriority,
+            bool suspendWhenPreempted = false)
         {
             Clips = clips ?? Array.Empty<AnimationClip>();
             FirstPersonArmsClip = firstPersonArmsClip;
@@ -249,6 +255,9 @@ namespace NorlaTra.InteractionAnimationApi
             LayerAdditive = layerAdditive ?? Array.Empty<bool>();
             SpecialStation = specialStation;
             ResumeSettleSeconds = Math.Max(0f, resumeSettleSeconds);
+            Priority = priority;
+            ConflictPolicy = conflictPolicy;
+            SuspendWhenPreempted = suspendWhenPreempted;
         }
 
         internal AnimationClip[] Clips { get; }
@@ -273,6 +282,9 @@ namespace NorlaTra.InteractionAnimationApi
         internal bool[] LayerAdditive { get; }
         internal RuntimeSpecialStationConfig SpecialStation { get; }
         internal float ResumeSettleSeconds { get; }
+        internal InteractionAnimationPriority Priority { get; }
+        internal InteractionAnimationConflictPolicy ConflictPolicy { get; }
+        internal bool SuspendWhenPreempted { get; }
     }
 
     /// <summary>

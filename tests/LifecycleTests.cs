@@ -16,7 +16,8 @@ public sealed class LifecycleTests : IDisposable
         player = HostScene.NewRound(1).allPlayerScripts[0];
         LCInteractionAnimationAPI.RegisterRuntimePack(new RuntimeInteractionPackBuilder("p")
             .AddOverlayClips("two", new[] { HostScene.Clip("a", 1f), HostScene.Clip("b", 2f) }, o => o.Mask = InteractionBodyMask.UpperBody)
-            .AddOverlayClip("loop", HostScene.Clip("l", 1f), o => { o.Loop = true; o.ResumeSettleSeconds = 0.2f; })
+            .AddOverlayClip("loop", HostScene.Clip("l", 1f), o => { o.Loop = true; o.ResumeSettleSeconds = 0.2f; o.ConflictPolicy = InteractionAnimationConflictPolicy.RejectIfBusy; })
+            .AddOverlayClip("ranked", HostScene.Clip("r", 1f), o => { o.Loop = true; o.Priority = (InteractionAnimationPriority)500; o.SuspendWhenPreempted = true; })
             .AddOverlayClip("empty", null)
             .Build());
     }
@@ -84,6 +85,13 @@ public sealed class LifecycleTests : IDisposable
         Start(Request("two", 300));
         Assert.False(LCInteractionAnimationAPI.IsInteractionActive(first));
         Assert.Single(player.playerBodyAnimator.PlayableOutputs);
+
+        // Policy, priority and suspend flag left at default in the request come from the entry.
+        Assert.False(LCInteractionAnimationAPI.TryStartInteraction(Request("loop", 900), out _, out reason));
+        Assert.Equal("conflict.player_busy", reason);
+        var ranked = Start(Request("ranked"));
+        Start(Request("two", 600));
+        Assert.True(LCInteractionAnimationAPI.IsInteractionActive(ranked));
     }
 
     [Fact]

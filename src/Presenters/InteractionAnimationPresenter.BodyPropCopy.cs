@@ -207,9 +207,11 @@ internal sealed class LocalBodyPropCopy
     internal bool Destroy()
     {
         // hadCopy uses a reference check, so a copy already destroyed by the engine still reports
-        // true; the state and callback are dropped before the deferred engine destroy.
+        // true; the hidden first-person renderers are restored, and the state and callback are
+        // dropped, before the deferred engine destroy.
         GameObject toDestroy = bodyCopy;
         bool hadCopy = !ReferenceEquals(toDestroy, null);
+        RestoreHiddenFirstPersonRenderers();
         ResetState();
         if (toDestroy != null)
         {

@@ -872,7 +872,7 @@ namespace NorlaTra.InteractionAnimationApi.Presenters
             propInstance.transform.localRotation = Quaternion.Euler(payload.PropLocalEuler);
             propInstance.transform.localScale = payload.PropLocalScale;
             // A prop on the local player's first-person arms takes the layer the external model bridge resolves.
-            int propLayer = isLocalPlayer && !ReferenceEquals(attachBone, bodyAnimator.transform)
+            int propLayer = isLocalPlayer && !ReferenceEquals(preferredAttachRoot, bodyAnimator.transform) && attachBone.IsChildOf(preferredAttachRoot)
                 ? ExternalPlayerModelBridge.ResolveFirstPersonPropLayer(player, attachBone.gameObject.layer)
                 : attachBone.gameObject.layer;
             SetLayerRecursive(propInstance, propLayer);
