@@ -3,8 +3,8 @@
  * the entry, which is played through a PlayableOverlayPresenter. Sessions are kept per handle and
  * ticked by the plug-in every Update. On one player, RejectIfBusy refuses a new start, and
  * PreemptByPriority stops (or suspends) a running session of lower priority; the request's
- * policy, priority and suspend flag fall back to the entry's options where left at default. A suspended session
- * resumes once its player is free for the entry's ResumeSettleSeconds.
+ * policy, priority and suspend flag fall back to the entry's options where left at default. A
+ * suspended session resumes once its player is free for the entry's ResumeSettleSeconds.
  */
 using System;
 using System.Collections.Generic;
