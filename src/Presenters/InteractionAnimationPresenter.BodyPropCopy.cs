@@ -173,11 +173,10 @@ internal sealed class LocalBodyPropCopy
     {
         // ReferenceEquals ignores Unity's destroyed-object equality, so a copy the engine already
         // destroyed still counts as a previous copy, and its hidden first-person renderers are
-        // restored before the old state is wiped. Passing the same copy again only refreshes the
-        // fields.
+        // restored by Destroy before the old state is wiped. Passing the same copy again only
+        // refreshes the fields.
         if (!ReferenceEquals(bodyCopy, null) && !ReferenceEquals(bodyCopy, copy))
         {
-            RestoreHiddenFirstPersonRenderers();
             Destroy();
         }
 
