@@ -178,7 +178,7 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Events
 {
-    // Kept so this namespace exists in the assembly: CameraRotationPin has `using UnityEngine.Events;`.
+    // Kept so this namespace exists in the assembly: LocalCameraRotationStabilizer has `using UnityEngine.Events;`.
     public delegate void UnityAction();
 }
 
