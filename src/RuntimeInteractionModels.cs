@@ -7,6 +7,7 @@
  * collected entries into a pack definition.
  */
 using System;
+using NorlaTra.InteractionAnimationApi.Presenters;
 using UnityEngine;
 
 namespace NorlaTra.InteractionAnimationApi
@@ -294,16 +295,16 @@ namespace NorlaTra.InteractionAnimationApi
     public sealed class SpecialStationOptions
     {
         public Transform AnchorTransform { get; set; }
-        public float AnchorLerpRate { get; set; } = 20f;
+        public float AnchorLerpRate { get; set; } = SpecialStationMath.DefaultAnchorLerpRate;
         public bool LockAnchorPosition { get; set; } = true;
         public bool LockAnchorRotation { get; set; } = true;
 
         public bool LevelCameraPitch { get; set; } = true;
-        public float CameraPitchLerpRate { get; set; } = 5f;
+        public float CameraPitchLerpRate { get; set; } = SpecialStationMath.DefaultCameraPitchLerpRate;
         public float TargetCameraPitch { get; set; }
 
         public bool DampenCameraLookRigs { get; set; } = true;
-        public float CameraLookRigFadeRate { get; set; } = 25f;
+        public float CameraLookRigFadeRate { get; set; } = SpecialStationMath.DefaultCameraLookRigFadeRate;
 
         public bool AlignArmsMetarigToBody { get; set; } = true;
 
@@ -312,8 +313,8 @@ namespace NorlaTra.InteractionAnimationApi
         public bool HideHeldItem { get; set; } = true;
 
         public AnimationClip ExitClip { get; set; }
-        public float ExitBlendInSeconds { get; set; } = 0.1f;
-        public float ExitFadeOutSeconds { get; set; } = 0.24f;
+        public float ExitBlendInSeconds { get; set; } = SpecialStationMath.DefaultExitBlendInSeconds;
+        public float ExitFadeOutSeconds { get; set; } = SpecialStationMath.DefaultExitFadeOutSeconds;
 
         /// <summary>
         /// Builds a new config on each call. AnchorTransform and ExitClip are passed as references,
