@@ -53,7 +53,7 @@ namespace NorlaTra.InteractionAnimationApi
             {
                 if (session.ConflictPolicy == InteractionAnimationConflictPolicy.RejectIfBusy)
                     reason = "conflict.player_busy";
-                else if ((int)session.Priority <= (int)busy.Priority)
+                else if (session.Priority <= busy.Priority)
                     reason = "conflict.priority_not_higher";
                 if (!string.IsNullOrEmpty(reason))
                 {

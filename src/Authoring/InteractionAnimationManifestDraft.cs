@@ -113,7 +113,7 @@ namespace NorlaTra.InteractionAnimationApi.Authoring
                     continue;
                 }
 
-                // Custom layer weights pass through unchanged, so the default -1 already equals
+                // Custom layer weights pass through unchanged, so the default is already
                 // FollowRampWeight.
                 resolved[index++] = new InteractionAnimationLayerSpec(
                     layer.name,
@@ -318,11 +318,11 @@ namespace NorlaTra.InteractionAnimationApi.Authoring
             public float enterLayerFadeSeconds;
             public float naturalEndLayerFadeSeconds;
             /// <summary>
-            /// startLayerWeight defaults to 1. fullBodyLayerWeight defaults to -1, which Resolve
-            /// maps to FollowRampWeight.
+            /// startLayerWeight defaults to 1. fullBodyLayerWeight defaults to FollowRampWeight;
+            /// Resolve maps any negative value to it.
             /// </summary>
             public float startLayerWeight = 1f;
-            public float fullBodyLayerWeight = -1f;
+            public float fullBodyLayerWeight = InteractionAnimationLayerSpecs.FollowRampWeight;
             public bool rebuildRigBuilders;
             public float exitSeconds;
             public string movementParameter = string.Empty;
@@ -346,10 +346,10 @@ namespace NorlaTra.InteractionAnimationApi.Authoring
             public string name = string.Empty;
             public string[] viewers = Array.Empty<string>();
             /// <summary>
-            /// The -1 default equals FollowRampWeight. Empty viewers resolve to All and empty
+            /// The weight defaults to FollowRampWeight. Empty viewers resolve to All and empty
             /// yieldTo resolves to None.
             /// </summary>
-            public float weight = -1f;
+            public float weight = InteractionAnimationLayerSpecs.FollowRampWeight;
             public string[] yieldTo = Array.Empty<string>();
         }
 
