@@ -7,13 +7,8 @@
  */
 using System;
 using UnityEngine;
-using BodyDraft = NorlaTra.InteractionAnimationApi.Authoring.InteractionAnimationManifest.BodyManifest;
-using ClipOverrideDraft = NorlaTra.InteractionAnimationApi.Authoring.InteractionAnimationManifest.ClipOverrideManifest;
-using ClipPackDraft = NorlaTra.InteractionAnimationApi.Authoring.InteractionAnimationManifest.ClipPackManifest;
-using LayerDraft = NorlaTra.InteractionAnimationApi.Authoring.InteractionAnimationManifest.LayerManifest;
-using LocalViewDraft = NorlaTra.InteractionAnimationApi.Authoring.InteractionAnimationManifest.LocalViewmodelManifest;
-using ManifestDraft = NorlaTra.InteractionAnimationApi.Authoring.InteractionAnimationManifest;
-using PropDraft = NorlaTra.InteractionAnimationApi.Authoring.InteractionAnimationManifest.PropManifest;
+using BodyManifest = NorlaTra.InteractionAnimationApi.Authoring.InteractionAnimationManifest.BodyManifest;
+using LayerManifest = NorlaTra.InteractionAnimationApi.Authoring.InteractionAnimationManifest.LayerManifest;
 
 namespace NorlaTra.InteractionAnimationApi.Authoring
 {
@@ -69,14 +64,14 @@ namespace NorlaTra.InteractionAnimationApi.Authoring
         /// "A", no arms layer, and layers [named "B", null, blank] give two specs, A then B.
         /// Reserved names are not checked here.
         /// </summary>
-        internal static InteractionAnimationLayerSpec[] Resolve(BodyDraft body)
+        internal static InteractionAnimationLayerSpec[] Resolve(BodyManifest body)
         {
             if (body == null)
             {
                 return Array.Empty<InteractionAnimationLayerSpec>();
             }
 
-            LayerDraft[] authored = body.layers ?? Array.Empty<LayerDraft>();
+            LayerManifest[] authored = body.layers ?? Array.Empty<LayerManifest>();
             bool hasFullBody = !string.IsNullOrWhiteSpace(body.fullBodyLayer);
             bool hasArms = !string.IsNullOrWhiteSpace(body.firstPersonArmsLayer);
             int count = (hasFullBody ? 1 : 0) + (hasArms ? 1 : 0);
@@ -107,7 +102,7 @@ namespace NorlaTra.InteractionAnimationApi.Authoring
 
             for (int i = 0; i < authored.Length; i++)
             {
-                LayerDraft layer = authored[i];
+                LayerManifest layer = authored[i];
                 if (!HasName(layer))
                 {
                     continue;
@@ -179,7 +174,7 @@ namespace NorlaTra.InteractionAnimationApi.Authoring
             return Array.IndexOf(ReservedLayerNames, name) >= 0;
         }
 
-        private static bool HasName(LayerDraft layer)
+        private static bool HasName(LayerManifest layer)
         {
             return layer != null && !string.IsNullOrWhiteSpace(layer.name);
         }
