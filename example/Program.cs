@@ -1,4 +1,4 @@
-// Runs each job of the plug-in from its start, the way the game and BepInEx would drive it.
+// Uses each feature of the plug-in from its start, the way the game and BepInEx would drive it.
 using System;
 using System.IO;
 using System.Linq;
